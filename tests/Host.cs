@@ -37,6 +37,9 @@ internal static class Host
         LinkedLightsPlugin.ModEnabledEntry.Value = true;
         LinkedLightsPlugin.RequireLitEntry.Value = false;
         LinkedLightsPlugin.LinkOverlappingCirclesEntry.Value = true;
+        LinkedLightsPlugin.PreventItemDespawnEntry.Value = true;
+        LinkedLightsPlugin.ExtendWardsToPerimeterEntry.Value = true;
+        LinkedLightsPlugin.AllowedLightPrefabsEntry.Value = "piece_groundtorch, fire_pit";
         LinkedLightsPlugin.PullFromPerimeterChestsEntry.Value = true;
         LinkedLightsPlugin.AllowFeedStationsEntry.Value = true;
         LinkedLightsPlugin.AllowShipsAndCartsEntry.Value = false;
