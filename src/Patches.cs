@@ -1091,6 +1091,9 @@ namespace LinkedLights
             if (currentCount >= ctx.InitialPlayerCount + ctx.StagedCount)
             {
                 playerInv.RemoveItem(itemName, ctx.StagedCount, -1, true);
+                // Removing it from the player emptied the staged stack itself, so its count is set
+                // back before it goes home.
+                ctx.StagedItem.m_stack = ctx.StagedCount;
                 PerimeterStorage.ReturnItem(ctx.SourceContainer, ctx.Origin, ctx.StagedItem);
                 return false;
             }
