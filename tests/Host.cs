@@ -35,6 +35,7 @@ internal static class Host
             Object.Destroy(go);
         s_made.Clear();
         LinkedLightsPlugin.ModEnabledEntry.Value = true;
+        LinkedLightsPlugin.LightBuildRadiusEntry.Value = Radius;
         LinkedLightsPlugin.RequireLitEntry.Value = false;
         LinkedLightsPlugin.LinkOverlappingCirclesEntry.Value = true;
         LinkedLightsPlugin.PreventItemDespawnEntry.Value = true;
