@@ -332,6 +332,12 @@ namespace LinkedLights
                 return;
             }
 
+            // A required crafting station still has to be in range; only the materials are extended.
+            if (piece.m_craftingStation != null && !CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, __instance.transform.position))
+            {
+                return;
+            }
+
             // Build pieces are checked at quality 1 and multiplier 1, matching a single placement.
             if (HasCombinedRequirements(__instance, piece.m_resources, 1, 1))
             {

@@ -2,9 +2,10 @@
  * Stand-in for the game's world objects (global namespace): players and their inventories, items
  * and their drops, built pieces and their requirements, fires, chests, carts and ships, crafting
  * stations with their build range and wards with their access check. Each method does the plain
- * thing its name says and no more: requirement checks count the player's own inventory, a ward
- * refuses inside its radius when it does not permit the local player. Patched methods keep the
- * parameter names the plug-in binds to and are never inlined.
+ * thing its name says and no more: requirement checks count the player's own inventory (and, to
+ * build, want the piece's station in range), a ward refuses inside its radius when it does not
+ * permit the local player. Patched methods keep the parameter names the plug-in binds to and are
+ * never inlined.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -68,6 +69,7 @@ public class Player : Humanoid
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveRequirements(Piece piece, RequirementMode mode) =>
+        (piece.m_craftingStation == null || CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position)) &&
         piece.m_resources.All(r => m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.m_amount);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -193,6 +195,7 @@ public class ItemDrop : MonoBehaviour
 public class Piece : MonoBehaviour
 {
     public Requirement[] m_resources = new Requirement[0];
+    public CraftingStation m_craftingStation;
 
     public class Requirement
     {

@@ -40,6 +40,11 @@ public class StorageTests
         Assert.True(_player.HaveRequirementItems(piece, false, 1, 1));
         Assert.False(_player.HaveRequirementItems(piece, true, 1, 1));
         Assert.False(_player.HaveRequirementItems(piece, false, 1, 2));
+        piece.m_craftingStation = Host.Make<CraftingStation>("forge", 100f);
+        piece.m_craftingStation.m_name = "$piece_forge";
+        Assert.False(_player.HaveRequirements(piece, Player.RequirementMode.CanBuild));
+        piece.m_craftingStation = Host.Workbench(0f);
+        Assert.True(_player.HaveRequirements(piece, Player.RequirementMode.CanBuild));
         _player.ConsumeResources(piece.m_resources, 1, -1, 1);
 
         Assert.Equal(0, Host.Count(_player, Wood));
