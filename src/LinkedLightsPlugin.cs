@@ -422,7 +422,7 @@ namespace LinkedLights
         {
             // The same 0.5 m floor that the graph cache applies to light radii.
             var radius = Mathf.Max(LightRadius, 0.5f);
-            bool hasLitRelay = false;
+            bool hasRelayInRange = false;
 
             // Any single valid light within the radius of the point is enough. The light's own
             // link to a station is not tested here, only that a workbench reports build range at
@@ -433,12 +433,12 @@ namespace LinkedLights
                     continue;
                 if (Vector3.Distance(point, light.transform.position) <= radius)
                 {
-                    hasLitRelay = true;
+                    hasRelayInRange = true;
                     break;
                 }
             }
 
-            if (!hasLitRelay)
+            if (!hasRelayInRange)
                 return false;
 
             return CraftingStation.HaveBuildStationInRange(WorkbenchStationName, point);

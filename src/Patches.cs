@@ -158,16 +158,16 @@ namespace LinkedLights
             // The first pass collects every component with a node whose circle touches the queried
             // circle. For example, a node 12 from the point with Radius 10 counts for a query
             // radius of 3, since 12 <= 10 + 3.
-            HashSet<int> checkComponents = new HashSet<int>();
+            HashSet<int> touchedComponents = new HashSet<int>();
             for (int i = 0; i < nodes.Count; i++)
             {
                 if (Vector3.Distance(point, nodes[i].Position) <= nodes[i].Radius + radius)
                 {
-                    checkComponents.Add(nodes[i].ComponentId);
+                    touchedComponents.Add(nodes[i].ComponentId);
                 }
             }
 
-            if (checkComponents.Count == 0)
+            if (touchedComponents.Count == 0)
             {
                 return;
             }
@@ -193,7 +193,7 @@ namespace LinkedLights
                 // ward's own radius.
                 for (int i = 0; i < nodes.Count; i++)
                 {
-                    if (!checkComponents.Contains(nodes[i].ComponentId))
+                    if (!touchedComponents.Contains(nodes[i].ComponentId))
                     {
                         continue;
                     }
@@ -268,7 +268,7 @@ namespace LinkedLights
             }
 
             // Collect components directly covering the point
-            HashSet<int> playerComponents = new HashSet<int>();
+            HashSet<int> coveringComponents = new HashSet<int>();
             // In the first pass, a node covering the point that carries the requested station name
             // answers at once; otherwise the node's component id is collected.
             for (int i = 0; i < nodes.Count; i++)
@@ -281,11 +281,11 @@ namespace LinkedLights
                         return;
                     }
 
-                    playerComponents.Add(nodes[i].ComponentId);
+                    coveringComponents.Add(nodes[i].ComponentId);
                 }
             }
 
-            if (playerComponents.Count == 0)
+            if (coveringComponents.Count == 0)
             {
                 return;
             }
@@ -297,7 +297,7 @@ namespace LinkedLights
                 // counts. For example, a player in light A's circle in component 2 passes when a
                 // node with that station name sits at light B in component 2, however far away
                 // that station is.
-                if (nodes[i].StationName == name && playerComponents.Contains(nodes[i].ComponentId))
+                if (nodes[i].StationName == name && coveringComponents.Contains(nodes[i].ComponentId))
                 {
                     __result = true;
                     return;
@@ -691,13 +691,7 @@ namespace LinkedLights
                 tmpType.GetProperty("text")?.SetValue(tmp, formattedText);
                 if (highlightGold)
                 {
-                    PropertyInfo colorProp = tmpType.GetProperty("color");
-                    if (colorProp == null)
-                    {
-                        return;
-                    }
-
-                    colorProp.SetValue(tmp, GoldHighlightColor);
+                    tmpType.GetProperty("color")?.SetValue(tmp, GoldHighlightColor);
                 }
 
                 return;
@@ -1128,7 +1122,7 @@ namespace LinkedLights
 
             // The station-connected set is only fetched while visible; otherwise isRelay is false
             // and the && short-circuit never touches the null set.
-            HashSet<Fireplace>? derived = visible ? PerimeterGraphCache.GetStationConnectedLights() : null;
+            HashSet<Fireplace>? stationConnectedLights = visible ? PerimeterGraphCache.GetStationConnectedLights() : null;
 
             foreach (Fireplace? fire in LinkedLightsPlugin.ActiveLights)
             {
@@ -1139,10 +1133,10 @@ namespace LinkedLights
 
                 // Rings are shown only for valid relays within 45 m of the player.
                 bool isRelay = visible && LinkedLightsPlugin.IsValidLightRelay(fire) && Vector3.Distance(playerPos, fire.transform.position) <= 45f;
-                // isDerived marks relays that are in the station-connected set, and
+                // isStationConnected marks relays that are in the station-connected set, and
                 // LightRingVisual receives it as a separate flag.
-                bool isDerived = isRelay && derived.Contains(fire);
-                LightRingVisual.SetVisible(fire, isRelay, radius, isDerived);
+                bool isStationConnected = isRelay && stationConnectedLights.Contains(fire);
+                LightRingVisual.SetVisible(fire, isRelay, radius, isStationConnected);
             }
         }
     }
