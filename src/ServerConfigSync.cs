@@ -6,10 +6,6 @@
  * BuildConfigPackage, field for field. Reset clears the received flag and rebuilds the caches from
  * the local entries again.
  */
-using HarmonyLib;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine;
 
 namespace LinkedLights
 {

@@ -1,7 +1,6 @@
 /*
  * Plain data record tying a player and a source chest to a staged item, its origin and two counts.
  */
-using HarmonyLib;
 using UnityEngine;
 
 namespace LinkedLights
